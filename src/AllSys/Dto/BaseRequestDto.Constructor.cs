@@ -1,0 +1,9 @@
+namespace Post.AllSys.Dto;
+
+public partial class BaseRequestDto<TRequest>
+{
+    public BaseRequestDto(TRequest data)
+    {
+        this.data = data;
+    }
+}
