@@ -82,14 +82,14 @@ static class Gateways
         return Results.Json(message);
     }
 
-    private static IResult Refuse(int status, string field) =>
+    internal static IResult Refuse(int status, string field) =>
         Results.Json(new { error = $"{field} is missing or not valid." }, statusCode: status);
 
-    private static async Task<JsonNode> ReadJsonAsync(HttpRequest request)
+    internal static async Task<JsonObject> ReadJsonAsync(HttpRequest request)
     {
         try
         {
-            return await JsonNode.ParseAsync(request.Body);
+            return await JsonNode.ParseAsync(request.Body) as JsonObject;
         }
         catch (JsonException)
         {
@@ -97,7 +97,7 @@ static class Gateways
         }
     }
 
-    private static string Text(JsonNode node) =>
+    internal static string Text(JsonNode node) =>
         node is JsonValue value && value.TryGetValue(out string text) && text.Length > 0 ? text : null;
 
     private static string Bearer(HttpRequest request)

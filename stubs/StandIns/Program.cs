@@ -1,6 +1,7 @@
 // Stand-in of the outside servers that Post calls, for its tests and example on this machine only:
 // a CONNECT relay on 127.0.0.1:8888 (the HTTPS_PROXY target) that hands the hosts below to this
-// app's own https endpoint, that endpoint, and plain http on 127.0.0.1:4000, Bee's default base URL.
+// app's own https endpoint, that endpoint, plain http on 127.0.0.1:4000 (Bee's default base URL, and
+// an OpenAI-compatible endpoint) and on 127.0.0.1:11434 (Ollama's port).
 // Run by stubs/run as `dotnet StandIns.dll CERT.pem`; the certificate's public part goes to CERT.pem.
 using System.Net;
 using System.Net.Sockets;
@@ -8,7 +9,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
-string[] hosts = ["www.sys-all.com", "app.smmcontrol.com", "smssmartegypt.com", "graph.facebook.com"];
+string[] hosts = ["www.sys-all.com", "app.smmcontrol.com", "smssmartegypt.com", "graph.facebook.com",
+    "api.ocr.space", "generativelanguage.googleapis.com"];
 const int httpsPort = 8443;
 
 var certificate = CreateCertificate(hosts);
@@ -29,9 +31,13 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.Listen(IPAddress.Loopback, httpsPort, listen => listen.UseHttps(certificate));
     kestrel.Listen(IPAddress.Loopback, 4000);
+    kestrel.Listen(IPAddress.Loopback, 11434);
 });
+// Names are answered as written, as the callers read them (ParsedResults, IsErroredOnProcessing).
+builder.Services.ConfigureHttpJsonOptions(json => json.SerializerOptions.PropertyNamingPolicy = null);
 var app = builder.Build();
 app.MapGateways();
+app.MapVision();
 app.Run();
 
 // A CONNECT for one of the stood-in hosts is answered with 200 and piped to the https endpoint;
