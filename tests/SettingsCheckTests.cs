@@ -17,7 +17,6 @@ public class SettingsCheckTests
     {
         await Fails("sys-all Config Not Found", () => AllSysInterceptor.SendMessage("", "201000000000", "hi"));
         await Fails("Bee access token is not configured.", () => BeeInterceptor.SendMessage(" ", null, "201000000000", "hi"));
-        await Fails("Bee access token is not configured.", () => BeeInterceptor.SendDocument(null, null, "201000000000", "hi", "http://files/a.pdf"));
         await Fails("SMM Control Config Not Found", () => SMMControlInterceptor.SendMessage("201000000000", "hi", "", "token"));
         await Fails("SMM Control Config Not Found", () => SMMControlInterceptor.SendMessage("201000000000", "hi", "http://files/a.png", "instance", null));
         await Fails("SMS Egypt username/password is not configured.", () => SMSEgyptInterceptor.SendMessage("user", " ", "Post", "201000000000", "hi"));
@@ -27,9 +26,8 @@ public class SettingsCheckTests
     }
 
     [Fact]
-    public async Task EachReaderRejectsAnEmptyImage()
+    public async Task TheReaderRejectsAnEmptyImage()
     {
         await Fails("Image file is empty.", () => VisionFormReader.ReadShutterFormJsonAsync([], "image/png", "key", null, "gemini-2.0-flash"));
-        await Fails("Image file is empty.", () => VisionFormReader.ReadUpvcFormJsonAsync(null, "image/png", null, null, null));
     }
 }
