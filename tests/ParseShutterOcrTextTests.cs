@@ -23,26 +23,26 @@ public class ParseShutterOcrTextTests
     [Fact]
     public void TakesTheFirstInRangePairAndTheAmountAfterIt()
     {
-        // 5 and 30 are below 40, 2025 is above 450; 200 after the pair is no amount.
-        var items = Items("5 30 129 100,5 200 3 31.12.2025", "2025 150 120", "2025 1");
+        // 5 and 30 are below 40, 2025 is above 450; 200 after the pair is no amount, nor is a room number after the amount.
+        var items = Items("5 30 129 100,5 200 3 31.12.2025", "2025 150 120", "2025 1", "160 120 1 غرفة 2");
 
-        Assert.Equal(2, items.Count);
+        Assert.Equal(3, items.Count);
         Assert.Equal(129f, items[0].Value<float>("width"));
         Assert.Equal(100.5f, items[0].Value<float>("height"));
         Assert.Equal(3, items[0].Value<int>("amount"));
         Assert.Equal(150f, items[1].Value<float>("width"));
         Assert.Equal(120f, items[1].Value<float>("height"));
         Assert.Equal(1, items[1].Value<int>("amount"));
+        Assert.Equal(1, items[2].Value<int>("amount"));
     }
 
     [Fact]
     public void SkipsLinesWithoutAPairAndKeepsIdenticalRowsOnce()
     {
-        var items = Items("غرفة 1", "150", "500 600 2", "150 120 2 مطبخ", "150 120 2 حمام", "150 120 1");
+        var items = Items("غرفة 1", "150", "500 600 2", "150 120 2 مطبخ", "150 120 2 مطبخ", "150 120 2 حمام", "150 120 1");
 
-        Assert.Equal(2, items.Count);
-        Assert.Equal(2, items[0].Value<int>("amount"));
-        Assert.Equal(1, items[1].Value<int>("amount"));
+        Assert.Equal(new[] { "مطبخ", "حمام", null }, items.Select(i => i.Value<string>("location")));
+        Assert.Equal(new[] { 2, 2, 1 }, items.Select(i => i.Value<int>("amount")));
     }
 
     [Fact]

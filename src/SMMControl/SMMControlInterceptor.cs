@@ -50,7 +50,7 @@ public static class SMMControlInterceptor
         // split the query; a null value makes EscapeDataString throw.
         var queryString = string.Join("&", queryParams.Select(kv => $"{Uri.EscapeDataString(kv.Key)}={Uri.EscapeDataString(kv.Value)}"));
 
-        HttpClient httpClient = new HttpClient();
+        using HttpClient httpClient = new HttpClient();
         var url = $"https://app.smmcontrol.com/api/send?{queryString}";
         // All fields, including the access token, travel in the query string of a GET request,
         // with no body.

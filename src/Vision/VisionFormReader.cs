@@ -480,8 +480,8 @@ Rules:
                 {
                     width = w;
                     height = h;
-                    // Amount: last integer 1–9 after the W/H pair.
-                    for (var j = nums.Count - 1; j > i + 1; j--)
+                    // Amount: first integer 1–9 after the W/H pair, so a room number after it is not taken.
+                    for (var j = i + 2; j < nums.Count; j++)
                     {
                         var a = nums[j];
                         if (a is >= 1f and <= 9f && Math.Abs(nums[j] % 1) < 0.001f)
@@ -520,9 +520,9 @@ Rules:
             else if (line.Contains("R.c", StringComparison.OrdinalIgnoreCase) || line.Contains("ريسب") || line.Contains("استقبال"))
                 location = "R.c";
 
-            // Rows with the same width and height (within 0.05) and the same amount are kept once.
+            // Rows with the same width and height (within 0.05), amount and location are kept once.
             // Two genuinely identical rows on the form collapse into a single item.
-            if (!items.Cast<dynamic>().Any(x => Math.Abs(x.width - width!.Value) < 0.05f && Math.Abs(x.height - height!.Value) < 0.05f && x.amount == amount))
+            if (!items.Cast<dynamic>().Any(x => Math.Abs(x.width - width!.Value) < 0.05f && Math.Abs(x.height - height!.Value) < 0.05f && x.amount == amount && x.location == location))
             {
                 items.Add(new
                 {
