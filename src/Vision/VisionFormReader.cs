@@ -302,11 +302,11 @@ Rules:
         // Local Ollama tries plain output first and JSON mode second, while other endpoints try
         // JSON mode first. Either way a failed first attempt falls through to the other mode, and
         // only the last error is rethrown.
-        foreach (var json in isLocalOllama ? new[] { false, true } : new[] { true, false })
+        foreach (var useJsonFormat in isLocalOllama ? new[] { false, true } : new[] { true, false })
         {
             try
             {
-                return await SendOpenAiAsync(baseUrl, bearer, visionModel, mime, b64, prompt, json);
+                return await SendOpenAiAsync(baseUrl, bearer, visionModel, mime, b64, prompt, useJsonFormat);
             }
             catch (Exception ex)
             {
@@ -484,9 +484,9 @@ Rules:
                     for (var j = i + 2; j < nums.Count; j++)
                     {
                         var a = nums[j];
-                        if (a is >= 1f and <= 9f && Math.Abs(nums[j] % 1) < 0.001f)
+                        if (a is >= 1f and <= 9f && Math.Abs(a % 1) < 0.001f)
                         {
-                            amount = (int)nums[j];
+                            amount = (int)a;
                             break;
                         }
                     }
